@@ -22,11 +22,12 @@ namespace LibBLE
         public static int ScanTimeout_ms = 10000;
         /// <summary>
         /// When true and nFixMtu is 1 to 254, packets use nFixMtu - 3 bytes instead of the
-        /// session's MaxPduSize. For example, 20 gives 17-byte packets.
+        /// session's MaxPduSize - 3. For example, 20 gives 17-byte packets.
         /// </summary>
         public static bool bFixMtu { get; set; } = false;
         public static int nFixMtu { get; set; } = 20;
 
+        private BluetoothLEDevice bluetoothLeDevice;
         private GattDeviceService Selected_Service;
         private GattCharacteristic Write_Characteristic;
         private GattCharacteristic Read_Characteristic;
@@ -36,7 +37,7 @@ namespace LibBLE
 
         public async Task<int> Connect(UInt64 BluetoothAddress)
         {
-            BluetoothLEDevice bluetoothLeDevice = await BluetoothLEDevice.FromBluetoothAddressAsync(BluetoothAddress);
+            bluetoothLeDevice = await BluetoothLEDevice.FromBluetoothAddressAsync(BluetoothAddress);
             if (bluetoothLeDevice == null) return (int)eBleErrorCode.BLE_Device_Not_Found;
 
             #region 檢查並取得 peripheral 內的 Service
@@ -152,6 +153,7 @@ namespace LibBLE
                 bufferAvailable = true;
                 if (Read_Characteristic != null)
                 {
+                    Read_Characteristic.ValueChanged -= Characteristic_ValueChanged;
                     try
                     {
                         GattCommunicationStatus status2 = await Read_Characteristic.WriteClientCharacteristicConfigurationDescriptorAsync(GattClientCharacteristicConfigurationDescriptorValue.None);
@@ -182,6 +184,8 @@ namespace LibBLE
                     }
                     catch (Exception) { }
                 }
+                bluetoothLeDevice?.Dispose();
+                bluetoothLeDevice = null;
                 #endregion
 
                 BLEDebug.Log("Disconnect OK", true);
@@ -264,7 +268,7 @@ namespace LibBLE
                 return (int)eBleErrorCode.Write_Characteristic_Not_Found;
             }
 
-            int mtu = (BLECtrl.bFixMtu && BLECtrl.nFixMtu > 0 && BLECtrl.nFixMtu < 255) ? (BLECtrl.nFixMtu - 3) : (int)Write_Characteristic.Service.Session.MaxPduSize;
+            int mtu = (BLECtrl.bFixMtu && BLECtrl.nFixMtu > 0 && BLECtrl.nFixMtu < 255) ? (BLECtrl.nFixMtu - 3) : (int)Write_Characteristic.Service.Session.MaxPduSize - 3;
             try
             {
                 if (buffer == null || buffer.Length == 0) return 0;
@@ -285,10 +289,12 @@ namespace LibBLE
                             if (!bForceREQ)
                             {
                                 var wn = await Write_Characteristic.WriteValueWithResultAsync(data.AsBuffer(), GattWriteOption.WriteWithoutResponse);
+                                if (wn.Status != GattCommunicationStatus.Success) throw new Exception("Write status : " + wn.Status);
                             }
                             else
                             {
                                 var wn = await Write_Characteristic.WriteValueWithResultAsync(data.AsBuffer(), GattWriteOption.WriteWithResponse);
+                                if (wn.Status != GattCommunicationStatus.Success) throw new Exception("Write status : " + wn.Status);
                                 // Only this attempt uses a response; the next packet starts again
                                 // without one.
                                 bForceREQ = false;
@@ -298,10 +304,11 @@ namespace LibBLE
                         }
                         catch (Exception ex)
                         {
-                            // These errors retry at once with response and do not use up nRetry.
-                            if (ex.HResult == E_ACCESSDENIED
+                            // These errors retry once at once with response and do not use up
+                            // nRetry; a packet refused again with response does.
+                            if (!bForceREQ && (ex.HResult == E_ACCESSDENIED
                                 || ex.HResult == E_BLUETOOTH_ATT_WRITE_NOT_PERMITTED
-                                || ex.HResult == E_BLUETOOTH_ATT_INVALID_PDU)
+                                || ex.HResult == E_BLUETOOTH_ATT_INVALID_PDU))
                             {
                                 bForceREQ = true;
                                 BLEDebug.Log("BLE err=E_BLUETOOTH_ATT_INVALID_PDU -> write with response	TEMP NG!", true);

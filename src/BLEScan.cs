@@ -21,8 +21,9 @@ namespace LibBLE
             try
             {
                 System.Management.SelectQuery s = new System.Management.SelectQuery("SELECT DeviceId FROM Win32_PnPEntity WHERE service='BthLEEnum'");
-                System.Management.ManagementObjectSearcher moSearcher = new System.Management.ManagementObjectSearcher(s);
-                bExist = moSearcher.Get().Count > 0;
+                using (System.Management.ManagementObjectSearcher moSearcher = new System.Management.ManagementObjectSearcher(s))
+                using (System.Management.ManagementObjectCollection moCollection = moSearcher.Get())
+                    bExist = moCollection.Count > 0;
             }
             catch (Exception ex)
             {
@@ -115,22 +116,29 @@ namespace LibBLE
 
                 BluetoothLEDevice dev = await BluetoothLEDevice.FromBluetoothAddressAsync(args.BluetoothAddress, BluetoothAddressType.Public);
                 if (dev == null || dev.Name.Contains("Bluetooth"))
+                {
+                    dev?.Dispose();
                     return;
+                }
 
                 var info = new BLEInfo(dev, args.Advertisement, args.RawSignalStrengthInDBm);
                 if (info == null) return;
 
                 // Matches on both name and MAC. The first sighting is kept, with its RSSI.
-                foreach (var d in DevList)
+                lock (DevList)
                 {
-                    if (d == null) continue;
-                    if (d.Name == info.Name && d.MacAddress == info.MacAddress)
+                    foreach (var d in DevList)
                     {
-                        return;
+                        if (d == null) continue;
+                        if (d.Name == info.Name && d.MacAddress == info.MacAddress)
+                        {
+                            info.Dispose();
+                            return;
+                        }
                     }
-                }
 
-                DevList.Add(info);
+                    DevList.Add(info);
+                }
                 BLEDebug.Log(info.Name + ", MAC = " + info.MacAddress + ", RSSI = " + info.RSSI, true);
                 if (BLE_Received != null) BLE_Received.Invoke(info);
 

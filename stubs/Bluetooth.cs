@@ -69,15 +69,19 @@ namespace Windows.Devices.Bluetooth
             return Task.FromResult(AllInRange().FirstOrDefault(d => d.BluetoothAddress == bluetoothAddress));
         }
 
+        /// <summary>
+        /// Stand-in only: true from a GATT services request until the device object is disposed,
+        /// as Windows keeps the connection open that long.
+        /// </summary>
+        public bool Connected { get; private set; }
+
         public Task<GattDeviceServicesResult> GetGattServicesAsync()
         {
+            Connected = true;
             return Task.FromResult(new GattDeviceServicesResult(services));
         }
 
-        /// <summary>
-        /// The stand-in holds no connection open for a device object.
-        /// </summary>
-        public void Dispose() { }
+        public void Dispose() { Connected = false; }
 
         /// <summary>
         /// Lowercase xx:xx:xx:xx:xx:xx, as in a Windows device id.

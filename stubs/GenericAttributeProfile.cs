@@ -16,6 +16,7 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
     public enum GattCommunicationStatus
     {
         Success = 0,
+        Unreachable = 1,
         ProtocolError = 2
     }
 
@@ -116,7 +117,6 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
 
     public class GattCharacteristic
     {
-        private const int ERROR_SEM_TIMEOUT = unchecked((int)0x80070079);
         private const int E_BLUETOOTH_ATT_WRITE_NOT_PERMITTED = unchecked((int)0x80650003);
         private const int E_BLUETOOTH_ATT_INVALID_PDU = unchecked((int)0x80650004);
         private GattClientCharacteristicConfigurationDescriptorValue clientConfiguration = GattClientCharacteristicConfigurationDescriptorValue.None;
@@ -160,7 +160,7 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
         {
             byte[] bytes = value.ToArray();
             if (!Service.Device.InRange)
-                throw new COMException("The peripheral is out of range.", ERROR_SEM_TIMEOUT);
+                return Task.FromResult(new GattWriteResult(GattCommunicationStatus.Unreachable));
             if (writeOption == GattWriteOption.WriteWithoutResponse)
             {
                 if (!CharacteristicProperties.HasFlag(GattCharacteristicProperties.WriteWithoutResponse))
@@ -168,6 +168,8 @@ namespace Windows.Devices.Bluetooth.GenericAttributeProfile
                 if (bytes.Length > Service.Session.MaxPduSize - 3)
                     throw new COMException("The packet is longer than the ATT payload.", E_BLUETOOTH_ATT_INVALID_PDU);
             }
+            else if (!CharacteristicProperties.HasFlag(GattCharacteristicProperties.Write))
+                throw new COMException("Write with response is not permitted.", E_BLUETOOTH_ATT_WRITE_NOT_PERMITTED);
 
             Written.Add((bytes, writeOption));
             Service.NotifyCharacteristic()?.SendNotification(bytes);

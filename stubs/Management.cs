@@ -12,7 +12,7 @@ namespace System.Management
         public string QueryString { get; }
     }
 
-    public class ManagementObjectSearcher
+    public class ManagementObjectSearcher : IDisposable
     {
         /// <summary>
         /// Stand-in only: the PnP entities of this machine, the Bluetooth LE enumerator among them.
@@ -38,11 +38,14 @@ namespace System.Management
             string service = match.Groups["service"].Value;
             return new ManagementObjectCollection(PnPEntities.Count(e => string.Equals(e.Service, service, StringComparison.OrdinalIgnoreCase)));
         }
+
+        public void Dispose() { }
     }
 
-    public class ManagementObjectCollection
+    public class ManagementObjectCollection : IDisposable
     {
         internal ManagementObjectCollection(int count) { Count = count; }
         public int Count { get; }
+        public void Dispose() { }
     }
 }

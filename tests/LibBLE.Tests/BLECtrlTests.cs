@@ -78,8 +78,8 @@ namespace LibBLE.Tests
             Assert.True(await ctrl.SendCommand(text));
             Assert.True(await ctrl.SendCommand(""));
 
-            // MaxPduSize is 23: a 23-byte packet is too long without response and is resent with it.
-            Assert.Equal(new[] { (23, GattWriteOption.WriteWithResponse), (9, GattWriteOption.WriteWithoutResponse), (17, GattWriteOption.WriteWithoutResponse), (15, GattWriteOption.WriteWithoutResponse) },
+            // MaxPduSize is 23: packets carry its 20-byte ATT payload, and 17 bytes with nFixMtu 20.
+            Assert.Equal(new[] { (20, GattWriteOption.WriteWithoutResponse), (12, GattWriteOption.WriteWithoutResponse), (17, GattWriteOption.WriteWithoutResponse), (15, GattWriteOption.WriteWithoutResponse) },
                          esp32Write.Written.Select(w => (w.Value.Length, w.Option)));
             Assert.Equal(Encoding.UTF8.GetBytes(text + "\r\n" + text + "\r\n"), esp32Write.Written.SelectMany(w => w.Value));
         }
@@ -94,6 +94,13 @@ namespace LibBLE.Tests
             device.InRange = false;
             Assert.False(await ctrl.Send(new byte[] { 0x01 }));
             Assert.Empty(esp32Write.Written);
+
+            // Too long without response, and refused with response too.
+            var noResponseOnly = Characteristic(GattCharacteristicProperties.WriteWithoutResponse, Esp32Write);
+            ctrl = await Connected(InRange(0x24A16057F00F, "ESP32", "ESP32", Esp32Service, noResponseOnly, notify));
+            BLECtrl.bFixMtu = true;
+            BLECtrl.nFixMtu = 100;
+            Assert.False(await Task.Run(() => ctrl.Send(new byte[30])).WaitAsync(TimeSpan.FromSeconds(5)));
         }
 
         [Fact]
@@ -116,8 +123,10 @@ namespace LibBLE.Tests
         [Fact]
         public async Task Disconnect_StopsNotificationsAndSends()
         {
-            var ctrl = await Connected(Esp32Module());
+            var device = Esp32Module();
+            var ctrl = await Connected(device);
             await ctrl.Disconnect();
+            Assert.False(device.Connected);
 
             notify.SendNotification(new byte[] { 0x01 });
             Assert.Empty(received);

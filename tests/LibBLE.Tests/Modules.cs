@@ -36,6 +36,7 @@ namespace LibBLE.Tests
             foreach (var device in devices)
                 device.InRange = false;
             BLECtrl.bFixMtu = false;
+            BLECtrl.nFixMtu = 20;
         }
     }
 }
