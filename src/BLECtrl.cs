@@ -109,9 +109,9 @@ namespace LibBLE
             {
                 if (chRead != null)
                 {
-                    DeviceAccessStatus DeviceAccessStatus = await chRead.Service.RequestAccessAsync();
-                    GattCharacteristicsResult getCharacteristicsResult2 = await chRead.Service.GetCharacteristicsAsync();
-                    var vcto = chRead.WriteClientCharacteristicConfigurationDescriptorWithResultAsync(GattClientCharacteristicConfigurationDescriptorValue.Notify);
+                    await chRead.Service.RequestAccessAsync();
+                    await chRead.Service.GetCharacteristicsAsync();
+                    _ = chRead.WriteClientCharacteristicConfigurationDescriptorWithResultAsync(GattClientCharacteristicConfigurationDescriptorValue.Notify);
                     var chWriteResult = await chRead.WriteClientCharacteristicConfigurationDescriptorAsync(GattClientCharacteristicConfigurationDescriptorValue.Notify);
 
                     // A failed descriptor write is only logged, so Connect can still return OK
@@ -156,7 +156,7 @@ namespace LibBLE
                     Read_Characteristic.ValueChanged -= Characteristic_ValueChanged;
                     try
                     {
-                        GattCommunicationStatus status2 = await Read_Characteristic.WriteClientCharacteristicConfigurationDescriptorAsync(GattClientCharacteristicConfigurationDescriptorValue.None);
+                        await Read_Characteristic.WriteClientCharacteristicConfigurationDescriptorAsync(GattClientCharacteristicConfigurationDescriptorValue.None);
                     }
                     catch (Exception) { }
                 }
@@ -166,7 +166,7 @@ namespace LibBLE
                 {
                     try
                     {
-                        GattCommunicationStatus status2 = await Write_Characteristic.WriteClientCharacteristicConfigurationDescriptorAsync(GattClientCharacteristicConfigurationDescriptorValue.None);
+                        await Write_Characteristic.WriteClientCharacteristicConfigurationDescriptorAsync(GattClientCharacteristicConfigurationDescriptorValue.None);
                     }
                     catch (Exception) { }
                 }
@@ -268,7 +268,7 @@ namespace LibBLE
                 return (int)eBleErrorCode.Write_Characteristic_Not_Found;
             }
 
-            int mtu = (BLECtrl.bFixMtu && BLECtrl.nFixMtu > 0 && BLECtrl.nFixMtu < 255) ? (BLECtrl.nFixMtu - 3) : (int)Write_Characteristic.Service.Session.MaxPduSize - 3;
+            int mtu = (BLECtrl.bFixMtu && BLECtrl.nFixMtu > 0 && BLECtrl.nFixMtu < 255) ? (BLECtrl.nFixMtu - 3) : Write_Characteristic.Service.Session.MaxPduSize - 3;
             try
             {
                 if (buffer == null || buffer.Length == 0) return 0;
