@@ -230,16 +230,16 @@ namespace LibBLE
         public static byte[][] splitBuffer(IBuffer buffer, int blockSize)
         {
             byte[] arr = buffer.ToArray();
-            int extraPackets = (int)Math.Ceiling((double)arr.Length / blockSize);
-            byte[][] retval = new byte[extraPackets][];
-            for (int i = 0; i < extraPackets; ++i)
+            int packetCount = (int)Math.Ceiling((double)arr.Length / blockSize);
+            byte[][] retval = new byte[packetCount][];
+            for (int i = 0; i < packetCount; ++i)
             {
                 var srcOffset = i * blockSize;
                 var copyLength = Math.Min(blockSize, arr.Length - srcOffset);
-                var temp = new byte[copyLength];
-                System.Buffer.BlockCopy(arr, srcOffset, temp, 0, copyLength);
+                var packet = new byte[copyLength];
+                System.Buffer.BlockCopy(arr, srcOffset, packet, 0, copyLength);
 
-                retval[i] = temp;
+                retval[i] = packet;
             }
             return retval;
         }
@@ -268,11 +268,11 @@ namespace LibBLE
                 return (int)eBleErrorCode.Write_Characteristic_Not_Found;
             }
 
-            int mtu = (BLECtrl.bFixMtu && BLECtrl.nFixMtu > 0 && BLECtrl.nFixMtu < 255) ? (BLECtrl.nFixMtu - 3) : Write_Characteristic.Service.Session.MaxPduSize - 3;
+            int packetSize = (BLECtrl.bFixMtu && BLECtrl.nFixMtu > 0 && BLECtrl.nFixMtu < 255) ? (BLECtrl.nFixMtu - 3) : Write_Characteristic.Service.Session.MaxPduSize - 3;
             try
             {
                 if (buffer == null || buffer.Length == 0) return 0;
-                var bufferList = splitBuffer(buffer, mtu);
+                var bufferList = splitBuffer(buffer, packetSize);
 
                 foreach (byte[] data in bufferList)
                 {
@@ -288,13 +288,13 @@ namespace LibBLE
                                 await Task.Delay(10);
                             if (!bForceREQ)
                             {
-                                var wn = await Write_Characteristic.WriteValueWithResultAsync(data.AsBuffer(), GattWriteOption.WriteWithoutResponse);
-                                if (wn.Status != GattCommunicationStatus.Success) throw new Exception("Write status : " + wn.Status);
+                                var writeResult = await Write_Characteristic.WriteValueWithResultAsync(data.AsBuffer(), GattWriteOption.WriteWithoutResponse);
+                                if (writeResult.Status != GattCommunicationStatus.Success) throw new Exception("Write status : " + writeResult.Status);
                             }
                             else
                             {
-                                var wn = await Write_Characteristic.WriteValueWithResultAsync(data.AsBuffer(), GattWriteOption.WriteWithResponse);
-                                if (wn.Status != GattCommunicationStatus.Success) throw new Exception("Write status : " + wn.Status);
+                                var writeResult = await Write_Characteristic.WriteValueWithResultAsync(data.AsBuffer(), GattWriteOption.WriteWithResponse);
+                                if (writeResult.Status != GattCommunicationStatus.Success) throw new Exception("Write status : " + writeResult.Status);
                                 // Only this attempt uses a response; the next packet starts again
                                 // without one.
                                 bForceREQ = false;
@@ -348,16 +348,16 @@ namespace LibBLE
         private void Characteristic_ValueChanged(GattCharacteristic sender, GattValueChangedEventArgs args)
         {
             CryptographicBuffer.CopyToByteArray(args.CharacteristicValue, out byte[] bytes);
-            var retVal = Encoding.UTF8.GetString(bytes);
-            BLEDebug.Log("==== Read Start ====\r\n" + retVal, true);
+            var text = Encoding.UTF8.GetString(bytes);
+            BLEDebug.Log("==== Read Start ====\r\n" + text, true);
             BLEDebug.Log("====================", true);
 
-            if (retVal.Contains("Data buffer is full"))
+            if (text.Contains("Data buffer is full"))
             {
                 bufferAvailable = false;
             }
             else
-            if (retVal.Contains("Data buffer isn't full"))
+            if (text.Contains("Data buffer isn't full"))
             {
                 bufferAvailable = true;
             }

@@ -20,8 +20,8 @@ namespace LibBLE
 
             try
             {
-                System.Management.SelectQuery s = new System.Management.SelectQuery("SELECT DeviceId FROM Win32_PnPEntity WHERE service='BthLEEnum'");
-                using (System.Management.ManagementObjectSearcher moSearcher = new System.Management.ManagementObjectSearcher(s))
+                System.Management.SelectQuery query = new System.Management.SelectQuery("SELECT DeviceId FROM Win32_PnPEntity WHERE service='BthLEEnum'");
+                using (System.Management.ManagementObjectSearcher moSearcher = new System.Management.ManagementObjectSearcher(query))
                 using (System.Management.ManagementObjectCollection moCollection = moSearcher.Get())
                     bExist = moCollection.Count > 0;
             }
