@@ -207,7 +207,7 @@ namespace LibBLE
 
             var writeBuffer = CryptographicBuffer.ConvertStringToBinary(mData + "\r\n", BinaryStringEncoding.Utf8);
             var err = await sendBufferAsync(writeBuffer);
-            return err == 0;
+            return err == (int)eBleErrorCode.OK;
         }
 
         /// <summary>
@@ -220,7 +220,7 @@ namespace LibBLE
 
             var buffer = byteData.AsBuffer();
             var err = await sendBufferAsync(buffer);
-            return err == 0;
+            return err == (int)eBleErrorCode.OK;
         }
 
         /// <summary>
@@ -258,7 +258,7 @@ namespace LibBLE
         private readonly int E_ACCESSDENIED = unchecked((int)0x80070005);
 
         /// <summary>
-        /// Returns 0 on success, else an eBleErrorCode value.
+        /// Returns an eBleErrorCode value, OK on success.
         /// </summary>
         private async Task<int> sendBufferAsync(IBuffer buffer)
         {
@@ -271,7 +271,7 @@ namespace LibBLE
             int packetSize = (BLECtrl.bFixMtu && BLECtrl.nFixMtu > 0 && BLECtrl.nFixMtu < 255) ? (BLECtrl.nFixMtu - 3) : Write_Characteristic.Service.Session.MaxPduSize - 3;
             try
             {
-                if (buffer == null || buffer.Length == 0) return 0;
+                if (buffer == null || buffer.Length == 0) return (int)eBleErrorCode.OK;
                 var bufferList = splitBuffer(buffer, packetSize);
 
                 foreach (byte[] data in bufferList)
@@ -331,7 +331,7 @@ namespace LibBLE
                     }
                 }
 
-                return 0;
+                return (int)eBleErrorCode.OK;
             }
             catch (Exception ex)
             {

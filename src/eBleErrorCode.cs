@@ -1,7 +1,7 @@
 namespace LibBLE
 {
     /// <summary>
-    /// Connect returns these as int; sendBufferAsync returns only 0, Write_Characteristic_Not_Found
+    /// Connect returns these as int; sendBufferAsync returns only OK, Write_Characteristic_Not_Found
     /// or Write_Failed.
     /// </summary>
     public enum eBleErrorCode
